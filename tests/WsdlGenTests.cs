@@ -93,9 +93,10 @@ namespace WsdlGen.Tests
 		public void Usage()
 		{
 			string dir = NewFolder();
+			string asm = CompileService(dir, "Types.dll");
 			string wsdl = Path.Combine(dir, "calc.wsdl");
-			Assert.Contains("USAGE: wsdlgen.exe /asm:file.dll", Run("/asm:Svc.dll", "/class:Demo.Calc", "/out:" + wsdl, "/url:" + url)[0]);
-			Assert.Contains("USAGE: wsdlgen.exe /asm:file.dll", Run("/asm:Svc.dll", "/class:Demo.Calc", "/out:" + wsdl, "/url:" + url, "/resolve:" + dir)[0]);
+			Assert.Contains("USAGE: wsdlgen.exe /asm:file.dll", Run("/asm:" + asm, "/class:Demo.Calc", "/out:" + wsdl, "/url:" + url)[0]);
+			Assert.Contains("USAGE: wsdlgen.exe /asm:file.dll", Run("/asm:" + asm, "/class:Demo.Calc", "/out:" + wsdl, "/url:" + url, "/resolve:" + dir)[0]);
 			Assert.False(File.Exists(wsdl));
 		}
 
