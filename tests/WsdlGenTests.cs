@@ -45,7 +45,7 @@ namespace WsdlGen.Tests
 			}
 		}
 
-		// A service whose Move method uses Point, compiled as types in the types folder
+		// Compiles the service into dir, with the Point type its Move method uses compiled into dir/build/<types>
 		static string CompileService(string dir, string types)
 		{
 			string point = Compile(Path.Combine(dir, "build"), types, "public class Point { public int X; public int Y; }");
