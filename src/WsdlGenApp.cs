@@ -24,7 +24,7 @@ namespace WsdlGen
 		/// values.
 		/// </summary>
 		internal static string[] optionNames = {"/asm:","/class:","/out:","/url:", "/asmResolvePath:"};
-		internal static string[] optionValues = new string[5];
+		internal static string[] optionValues = new string[optionNames.Length];
 
 		//List of path we will search during assembly resolution
 		internal static string[] resolvePaths;
@@ -103,7 +103,7 @@ namespace WsdlGen
 		private static bool ParseArguments(string[] args)
 		{
 			// Exactly five arguments are required, one per option; any other count shows usage.
-			if (args.Length != 5)
+			if (args.Length != optionNames.Length)
 			{
 				return false;
 			}
