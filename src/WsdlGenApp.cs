@@ -167,7 +167,7 @@ namespace WsdlGen
 			catch (Exception e)
 			{
 				Console.Error.WriteLine("WSDLGen: Could not load assembly \"" + optionValues[(int) ArgumentIndices.Assembly] + "\"");
-				Console.Error.WriteLine(e.Message.ToString());
+				Console.Error.WriteLine(e.Message);
 				return;
 			}
 
