@@ -38,7 +38,7 @@ namespace WsdlGen
 		{
 			//build the assembly string from the parameter, ignore Location
 			string[] assemblyFileParts = args.Name.Split(new Char[]{','},2);
-			string assemblyName = assemblyFileParts[0] + ".dll";
+			string dllName = assemblyFileParts[0] + ".dll";
 			string exeName = assemblyFileParts[0] + ".exe";
 
 			Assembly result = null;
@@ -50,7 +50,7 @@ namespace WsdlGen
 				{
 					// The .dll is tried first in each folder; only if that load throws is the .exe
 					// tried, and the first folder that yields either wins.
-					result = Assembly.LoadFrom(Path.Combine(resolvePaths[i] , assemblyName),Assembly.GetExecutingAssembly().Evidence);
+					result = Assembly.LoadFrom(Path.Combine(resolvePaths[i] , dllName),Assembly.GetExecutingAssembly().Evidence);
 					break;
 				}
 				catch
